@@ -141,7 +141,7 @@ namespace DataUploadClient.ExcelLink
                     // Cleared so a second save does not write the same workbook again.
                     FileInProg = false;
                 }
-                return basePath + "\\";
+                return basePath + Path.DirectorySeparatorChar;
             } else { 
                 // The single workbook takes its time stamp at save time, not at Connect.
                 string dir = Path.Combine(Environment.CurrentDirectory, ("Data Extract " + System.DateTime.Now.ToString("s") + ".xlsx").Replace(":", ""));
