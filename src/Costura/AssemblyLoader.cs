@@ -37,16 +37,11 @@ namespace Costura
             assemblyNames.Add("costura", "costura.costura.dll.compressed");
             symbolNames.Add("costura", "costura.costura.pdb.compressed");
             assemblyNames.Add("icsharpcode.sharpziplib", "costura.icsharpcode.sharpziplib.dll.compressed");
-            symbolNames.Add("icsharpcode.sharpziplib", "costura.icsharpcode.sharpziplib.pdb.compressed");
             assemblyNames.Add("newtonsoft.json", "costura.newtonsoft.json.dll.compressed");
             assemblyNames.Add("npoi", "costura.npoi.dll.compressed");
             assemblyNames.Add("npoi.ooxml", "costura.npoi.ooxml.dll.compressed");
-            symbolNames.Add("npoi.ooxml", "costura.npoi.ooxml.pdb.compressed");
             assemblyNames.Add("npoi.openxml4net", "costura.npoi.openxml4net.dll.compressed");
-            symbolNames.Add("npoi.openxml4net", "costura.npoi.openxml4net.pdb.compressed");
             assemblyNames.Add("npoi.openxmlformats", "costura.npoi.openxmlformats.dll.compressed");
-            symbolNames.Add("npoi.openxmlformats", "costura.npoi.openxmlformats.pdb.compressed");
-            symbolNames.Add("npoi", "costura.npoi.pdb.compressed");
             assemblyNames.Add("system.diagnostics.diagnosticsource", "costura.system.diagnostics.diagnosticsource.dll.compressed");
         }
 
