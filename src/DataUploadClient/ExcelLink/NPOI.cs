@@ -33,7 +33,7 @@ namespace DataUploadClient.ExcelLink
         {
             try
             {
-                xlWk = new XSSFWorkbook();
+                NewWorkbook();
 
                 if (FilePerScript)
                 {
@@ -51,20 +51,32 @@ namespace DataUploadClient.ExcelLink
         }
 
 
+        /// <summary>
+        /// Starts a fresh workbook with the same named styles that ExcelCom makes.
+        /// </summary>
+        private void NewWorkbook()
+        {
+            xlWk = new XSSFWorkbook();
+            // A style belongs to its workbook, so the cache starts empty with each one.
+            styles.Clear();
+            CreateSGStyle("SGHeader", 11, true, false);
+            CreateSGStyle("SGExplanatory", 9, false, true);
+        }
+
         private void CreateSGStyle(string Name, int FontSize, bool Bold, bool Italic)
         {
-            // Styles are cached by name, so a repeat call with the same name does nothing.
+            // Styles are cached by name for the current workbook, so a repeat call with the same
+            // name does nothing.
             if (styles.ContainsKey(Name)) return;
 
             ICellStyle newCS = xlWk.CreateCellStyle();
             styles.Add(Name, newCS);
 
             IFont f = xlWk.CreateFont();
-            f.FontHeight = FontSize;
+            f.FontHeightInPoints = (short)FontSize;
             f.IsBold = Bold;
             f.IsItalic = Italic;
-
-
+            newCS.SetFont(f);
         }
 
         bool FileInProg = false;
@@ -88,7 +100,7 @@ namespace DataUploadClient.ExcelLink
                     {
                         xlWk.Write(fs);
                     }
-                    xlWk = new XSSFWorkbook();
+                    NewWorkbook();
                 }
             }
 
@@ -99,6 +111,21 @@ namespace DataUploadClient.ExcelLink
 
         public void SetStyle(int Row, int ColCount, string StyleName, bool SetAlignTop)
         {
+            ICellStyle style = StyleName == "" ? null : styles[StyleName];
+            if (SetAlignTop)
+            {
+                ICellStyle top = xlWk.CreateCellStyle();
+                if (style != null) top.CloneStyleFrom(style);
+                top.VerticalAlignment = VerticalAlignment.Top;
+                style = top;
+            }
+            if (style == null) return;
+
+            IRow row = xlSht.GetRow(Row - 1) ?? xlSht.CreateRow(Row - 1);
+            for (int i = 0; i < ColCount; i++)
+            {
+                (row.GetCell(i) ?? row.CreateCell(i)).CellStyle = style;
+            }
         }
 
         public void ShipToExcel(int colCount, string[,] data, int BatchCount, int RowPointer, int StartCol)
@@ -137,7 +164,7 @@ namespace DataUploadClient.ExcelLink
                     {
                         xlWk.Write(fs);
                     }
-                    xlWk = new XSSFWorkbook();
+                    NewWorkbook();
                     // Cleared so a second save does not write the same workbook again.
                     FileInProg = false;
                 }
