@@ -183,14 +183,17 @@ namespace DataUploadClient.Tests
         }
 
         [Fact]
-        public void Npoi_PlacesDataFromStartCol()
+        public void Npoi_PlacesDataFromStartColIntoExistingRows()
         {
             ExcelLink.NPOI npoi = new ExcelLink.NPOI(false);
             npoi.Connect();
             npoi.NextSheet("s");
             npoi.ShipToExcel(2, new string[,] { { "c", "d" } }, 1, 1, 3);
+            // A second batch into the same, last, row keeps the cells of the first.
+            npoi.ShipToExcel(1, new string[,] { { "a" } }, 1, 1, 1);
 
             IRow row = ReadSheet(npoi.SaveToFile(), 1, 0).GetRow(0);
+            Assert.Equal("a", row.GetCell(0).StringCellValue);
             Assert.Null(row.GetCell(1));
             Assert.Equal("c", row.GetCell(2).StringCellValue);
             Assert.Equal("d", row.GetCell(3).StringCellValue);

@@ -134,9 +134,7 @@ namespace DataUploadClient.ExcelLink
             {
                 // RowPointer is 1-based: RowPointer 1 with j 0 gives row index 0.
                 int rp = RowPointer + j - 1;
-                IRow row = null;
-                if (xlSht.LastRowNum > rp) row = xlSht.GetRow(rp);
-                else row = xlSht.CreateRow(rp);
+                IRow row = xlSht.GetRow(rp) ?? xlSht.CreateRow(rp);
 
                 // StartCol 3 and colCount 2 fill cells 2 and 3 from data columns 0 and 1.
                 for (int i = StartCol - 1; i < colCount + StartCol - 1; i++)
