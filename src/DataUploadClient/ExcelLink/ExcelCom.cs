@@ -136,7 +136,7 @@ namespace DataUploadClient.ExcelLink
         public void ShipToExcel(int colCount, string[,] data, int BatchCount, int RowPointer, int StartCol)
         {
             dynamic Beginning = xlSht.Cells[RowPointer, StartCol];
-            dynamic End = xlSht.Cells[RowPointer + BatchCount, colCount + 1];
+            dynamic End = xlSht.Cells[RowPointer + BatchCount - 1, StartCol + colCount - 1];
             dynamic rngSheet = xlSht.Range[Beginning, End];
             rngSheet.Value2 = data;
         }
@@ -181,6 +181,9 @@ namespace DataUploadClient.ExcelLink
             if (this.FilePerScript)
             {
                 CloseCurrentFile();
+                // The blank workbook that CloseCurrentFile opened is dropped unsaved, and Excel quits.
+                xlWk.Close(false);
+                xl.Quit();
                 return this.basePath;
             }
             string file = System.IO.Path.Combine(Environment.CurrentDirectory, "Data Extract " + DateTime.Now.ToString("s").Replace(":", ""));
@@ -188,6 +191,7 @@ namespace DataUploadClient.ExcelLink
             // SaveAs was given no extension; the returned path assumes Excel added ".xlsx".
             file += ".xlsx";
             xlWk.Close();
+            xl.Quit();
             return file;
         }
     }
