@@ -24,9 +24,9 @@ namespace DataUploadClient.ExcelLink
 			{
                 // Without a registered Excel this is null and CreateInstance throws, which the
                 // catch reports as false.
-                var oExcel = Type.GetTypeFromProgID("Excel.Application");
+                var excelType = Type.GetTypeFromProgID("Excel.Application");
 
-                xl = Activator.CreateInstance(oExcel);
+                xl = Activator.CreateInstance(excelType);
 
                 xlWk = xl.Workbooks.Add();
 
@@ -85,7 +85,7 @@ namespace DataUploadClient.ExcelLink
             {
                 string qualName = System.IO.Path.Combine(this.basePath, this.lastName);
                 xlWk.SaveAs(qualName, Type.Missing, Type.Missing, Type.Missing, false, false, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-                xlWk.close();
+                xlWk.Close();
                 // Styles belong to a workbook, so each fresh workbook needs them again before
                 // SetStyle can use them by name.
                 xlWk = xl.Workbooks.Add();

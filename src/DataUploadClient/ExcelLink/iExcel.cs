@@ -13,7 +13,7 @@ namespace DataUploadClient.ExcelLink
         /// <summary>
         /// Connect to Excel.
         /// </summary>
-        /// <returns>True if execl present/ing, false if error in connection/instantiation/etc.</returns>
+        /// <returns>True if Excel present/ing, false if error in connection/instantiation/etc.</returns>
         bool Connect();
 
         /// <summary>
